@@ -1,6 +1,6 @@
 using System; using System.Collections.Generic; using System.Diagnostics; using System.Globalization; using System.IO; using System.Net; using System.Net.Cache; using System.Reflection; using System.Security.Cryptography; using System.Text; using System.Text.RegularExpressions; using System.Web.Script.Serialization;
 internal sealed class UpdateRelease {
- internal const string Origin="https://updates.example/dye-controller/downloads/"; private static string DownloadOrigin{get{return Origin;}}
+ internal static readonly string Origin=Environment.GetEnvironmentVariable("PRIREZO_UPDATE_ORIGIN")??"https://updates.example/dye-controller/downloads/"; private static string DownloadOrigin{get{return Origin;}}
  private sealed class Index { public string version{get;set;} public int bytes{get;set;} public string sha256{get;set;} public string signature{get;set;} public int metadata_version{get;set;} public long issued_at{get;set;} public long expires_at{get;set;} public string key_id{get;set;} public int schema_min{get;set;} public int schema_max{get;set;} public string signature_v2{get;set;} }
  internal string VersionText; internal Version Version; internal int Bytes; internal string Hash; const int MaxInstallerBytes=104857600; const int MaxIndexBytes=8192;
  internal static UpdateRelease Parse(string json){

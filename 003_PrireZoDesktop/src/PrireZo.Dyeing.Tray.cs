@@ -25,7 +25,8 @@ internal static class DyeTray
         // Only the machines view prefers the desktop app when it is installed. Other views always
         // open in the browser dashboard.
         if (File.Exists(desktop) && view == "machines") { Process.Start(new ProcessStartInfo(desktop) { UseShellExecute = true }); return; }
-        Process.Start(new ProcessStartInfo(Dashboard + "?view=" + view) { UseShellExecute = true });
+        // Mono 6.8 fails every URL started with UseShellExecute, so on Unix the URL goes to xdg-open.
+        Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", Dashboard + "?view=" + view) : new ProcessStartInfo(Dashboard + "?view=" + view) { UseShellExecute = true });
     }
     private static void Balloon(string message)
     {
@@ -120,7 +121,7 @@ internal static class DyeTray
                     ToolStripItem status = menu.Items.Add("Memeriksa penghubung lokal"); status.Enabled = false;
                     menu.Items.Add(new ToolStripSeparator());
                     menu.Items.Add("Buka aplikasi", null, delegate { Open("machines"); });
-                    menu.Items.Add("Periksa pembaruan", null, delegate { Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PrireZo-Dye-Controller-Update.exe")) { UseShellExecute = true }); });
+                    menu.Items.Add("Periksa pembaruan", null, delegate { Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PrireZo-Dye-Controller-Update.exe"), "--manual") { UseShellExecute = true }); });
                     ToolStripMenuItem tools = new ToolStripMenuItem("Alat aplikasi"); menu.Items.Add(tools);
                     tools.DropDownItems.Add("Semua mesin", null, delegate { Open("machines"); });
                     tools.DropDownItems.Add("Lihat batch", null, delegate { Open("batch"); });
