@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Threading;
 using System.Web.Script.Serialization;
@@ -72,5 +73,39 @@ public class TrayTests
         item.PerformClick();
         Assert.True(item.Checked);
         Assert.IsType<UnauthorizedAccessException>(seen);
+    }
+
+    [Fact]
+    public void MenuThemeIsReadAgainEachTimeTheMenuOpens()
+    {
+        string preferences = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PrireZo", "Station", "preferences.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(preferences));
+        File.WriteAllText(preferences, "{\"Theme\": \"light\"}");
+        using (ContextMenuStrip menu = new ContextMenuStrip())
+        {
+            TrayStyle.Apply(menu);
+            Assert.Equal(Color.White, menu.BackColor);
+            File.WriteAllText(preferences, "{\"Theme\": \"dark\"}");
+            menu.Show(0, 0);
+            Assert.Equal(Color.FromArgb(20, 35, 48), menu.BackColor);
+        }
+    }
+
+    [Fact]
+    public void TrayHandsOverToTheActiveVersionAndLeaves()
+    {
+        string app = Path.Combine(Programs.Root, "Versions", "9.9.9");
+        Directory.CreateDirectory(app);
+        File.Copy(Path.Combine(Programs.Bin, "DyeTray.exe"), Path.Combine(app, "DyeTray.exe"), true);
+        File.WriteAllText(Path.Combine(Programs.Root, "active.json"), new JavaScriptSerializer().Serialize(new { version = "9.9.9", app = app }));
+        using (Process tray = Programs.Start("mono", Programs.Quote(Path.Combine(Programs.Bin, "DyeTray.exe")) + " --show-tray"))
+        {
+            bool left = tray.WaitForExit(60000);
+            // pkill finds the tray that was handed the icon, and ends it.
+            int handedOver = Programs.Run("pkill", "-f " + Path.Combine(app, "DyeTray.exe")).Code;
+            if (!left) tray.Kill();
+            Assert.True(left);
+            Assert.Equal(0, handedOver);
+        }
     }
 }
