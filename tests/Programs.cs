@@ -47,9 +47,17 @@ internal static class Programs
         }
     }
 
+    /// <summary>
+    /// The mono arguments that run a program from bin/.
+    /// </summary>
+    public static string InBin(string name, string arguments)
+    {
+        return Quote(Path.Combine(Bin, name)) + " " + arguments;
+    }
+
     public static Result Exe(string name, string arguments)
     {
-        return Run("mono", Quote(Path.Combine(Bin, name)) + " " + arguments);
+        return Run("mono", InBin(name, arguments));
     }
 
     public static string Folder()
@@ -70,7 +78,7 @@ internal static class Programs
 
         public Server(string name, string arguments)
         {
-            process = Start("mono", Quote(Path.Combine(Bin, name)) + " " + arguments);
+            process = Start("mono", InBin(name, arguments));
             process.OutputDataReceived += (sender, e) => { lock (lines) lines.Add(e.Data); };
             process.BeginOutputReadLine();
             // The first line says that it listens.

@@ -98,7 +98,7 @@ public class TrayTests
         Directory.CreateDirectory(app);
         File.Copy(Path.Combine(Programs.Bin, "DyeTray.exe"), Path.Combine(app, "DyeTray.exe"), true);
         File.WriteAllText(Path.Combine(Programs.Root, "active.json"), new JavaScriptSerializer().Serialize(new { version = "9.9.9", app = app }));
-        using (Process tray = Programs.Start("mono", Programs.Quote(Path.Combine(Programs.Bin, "DyeTray.exe")) + " --show-tray"))
+        using (Process tray = Programs.Start("mono", Programs.InBin("DyeTray.exe", "--show-tray")))
         {
             bool left = tray.WaitForExit(60000);
             // pkill finds the tray that was handed the icon, and ends it.

@@ -37,7 +37,6 @@ internal static class ReleaseServer
             HttpListenerResponse response = context.Response;
             string range = request.Headers["Range"];
             Console.WriteLine(request.HttpMethod + " " + request.Url.PathAndQuery + (range == null ? "" : " Range: " + range));
-            Console.Out.Flush();
             string path = request.Url.AbsolutePath.Substring("/dye-controller/downloads/".Length);
             byte[] body;
             if (path == "dye-controller-update.json")
