@@ -26,7 +26,8 @@ internal static class DyeTray
         // open in the browser dashboard.
         if (File.Exists(desktop) && view == "machines") { Process.Start(new ProcessStartInfo(desktop) { UseShellExecute = true }); return; }
         // Mono 6.8 fails every URL started with UseShellExecute, so on Unix the URL goes to xdg-open.
-        Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", Dashboard + "?view=" + view) : new ProcessStartInfo(Dashboard + "?view=" + view) { UseShellExecute = true });
+        string url = Dashboard + "?view=" + view;
+        Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", url) : new ProcessStartInfo(url) { UseShellExecute = true });
     }
     private static void Balloon(string message)
     {
