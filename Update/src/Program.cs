@@ -14,7 +14,7 @@ internal static class DyeUpdate { static readonly string Root=Path.Combine(Envir
  /// Exit codes: 3 means not an administrator, 2 bad arguments, 4 no active.json, 1 failure, and 0
  /// for everything else.
  /// </summary>
- [STAThread] static int Main(string[] args){var id=new WindowsPrincipal(System.Security.Principal.WindowsIdentity.GetCurrent());if(!id.IsInRole(WindowsBuiltInRole.Administrator))return 3;
+ [STAThread] static int Main(string[] args){var id=new WindowsPrincipal(WindowsIdentity.GetCurrent());if(!id.IsInRole(WindowsBuiltInRole.Administrator))return 3;
  // auto_update only applies to background runs, and only when it is a JSON boolean false. With
  // FileShare.None on update.lock, a second run fails here and exits 1. The one-minute hold is
  // written before the check, so a failed check is retried no sooner than that.

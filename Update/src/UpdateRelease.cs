@@ -1,15 +1,15 @@
 using System; using System.Collections.Generic; using System.Diagnostics; using System.Globalization; using System.IO; using System.Net; using System.Net.Cache; using System.Reflection; using System.Security.Cryptography; using System.Text; using System.Text.RegularExpressions; using System.Web.Script.Serialization;
 internal sealed class UpdateRelease {
- internal static readonly string Origin=Environment.GetEnvironmentVariable("PRIREZO_UPDATE_ORIGIN")??"https://updates.example/dye-controller/downloads/"; private static string DownloadOrigin{get{return Origin;}}
+ internal static readonly string Origin=Environment.GetEnvironmentVariable("PRIREZO_UPDATE_ORIGIN")??"https://updates.example/dye-controller/downloads/";
  private sealed class Index { public string version{get;set;} public int bytes{get;set;} public string sha256{get;set;} public string signature{get;set;} public int metadata_version{get;set;} public long issued_at{get;set;} public long expires_at{get;set;} public string key_id{get;set;} public int schema_min{get;set;} public int schema_max{get;set;} public string signature_v2{get;set;} }
  internal string VersionText; internal Version Version; internal int Bytes; internal string Hash; const int MaxInstallerBytes=104857600; const int MaxIndexBytes=8192;
  internal static UpdateRelease Parse(string json){
-  // The same 8192 limit as the fetch; it counts characters, not bytes.
-  var index=new JavaScriptSerializer{MaxJsonLength=8192}.Deserialize<Index>(json);
+  // The same MaxIndexBytes limit as the fetch; it counts characters, not bytes.
+  var index=new JavaScriptSerializer{MaxJsonLength=MaxIndexBytes}.Deserialize<Index>(json);
   // The version must have three parts, each 0 or up to five digits with no leading zero, so
   // Version parses it (e.g. "2.10.0"). The size must be between 1 KiB and 100 MiB. The hash must
   // be lowercase so it matches Verify's ordinal comparison.
-  if(index==null||index.version==null||!Regex.IsMatch(index.version,@"\A(0|[1-9][0-9]{0,4})(\.(0|[1-9][0-9]{0,4})){2}\z")||index.bytes<1024||index.bytes>104857600||index.sha256==null||!Regex.IsMatch(index.sha256,@"\A[0-9a-f]{64}\z")||index.signature==null)throw new InvalidDataException("Informasi pembaruan tidak valid.");
+  if(index==null||index.version==null||!Regex.IsMatch(index.version,@"\A(0|[1-9][0-9]{0,4})(\.(0|[1-9][0-9]{0,4})){2}\z")||index.bytes<1024||index.bytes>MaxInstallerBytes||index.sha256==null||!Regex.IsMatch(index.sha256,@"\A[0-9a-f]{64}\z")||index.signature==null)throw new InvalidDataException("Informasi pembaruan tidak valid.");
   // Every field ends with "\n" and numbers use invariant culture, so the signed bytes never depend
   // on locale.
   string canonical="prirezo-dye-controller-windows-x64-v1\n"+index.version+"\n"+index.bytes.ToString(CultureInfo.InvariantCulture)+"\n"+index.sha256+"\n";
@@ -33,7 +33,7 @@ internal sealed class UpdateRelease {
  internal static UpdateRelease Check(){
   // The ticks make each URL unique, so no cache can answer with an older listing.
   string url=Origin+"dye-controller-update.json?check="+DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture);
-  using(var body=new MemoryStream()){Fetch(url,body,8192,false);return Parse(Encoding.UTF8.GetString(body.ToArray()));}
+  using(var body=new MemoryStream()){Fetch(url,body,MaxIndexBytes,false);return Parse(Encoding.UTF8.GetString(body.ToArray()));}
  }
  internal void Download(Stream target){Fetch(Origin+"PrireZo-Dye-Controller-Setup.exe?v="+VersionText,target,Bytes,true);target.Position=0;Verify(target);}
  internal void DownloadResumable(Stream target,Action<int> progress){
@@ -42,7 +42,7 @@ internal sealed class UpdateRelease {
   // A full-length file that fails the hash is discarded and downloaded again.
   if(target.Length==Bytes){target.Position=0;try{Verify(target);progress(100);return;}catch(InvalidDataException){target.SetLength(0);}}
   long start=target.Length;
-  var request=(HttpWebRequest)WebRequest.Create(DownloadOrigin+"releases/"+VersionText+"/PrireZo-Dye-Controller-Setup.exe");
+  var request=(HttpWebRequest)WebRequest.Create(Origin+"releases/"+VersionText+"/PrireZo-Dye-Controller-Setup.exe");
   request.AllowAutoRedirect=false;request.Timeout=12000;request.ReadWriteTimeout=12000;request.UserAgent="PrireZo-Dye-Controller-Updater";if(start>0)request.AddRange(start);
   HttpWebResponse response;
   try{response=(HttpWebResponse)request.GetResponse();}
@@ -55,7 +55,7 @@ internal sealed class UpdateRelease {
     else if(response.StatusCode==HttpStatusCode.OK){start=0;target.SetLength(0);}
     else throw new InvalidDataException("Balasan unduhan tidak sesuai.");
     if(response.ContentLength>=0&&response.ContentLength!=Bytes-start)throw new InvalidDataException("Ukuran bagian unduhan tidak sesuai.");
-    target.Position=start;var buffer=new byte[65536];var clock=System.Diagnostics.Stopwatch.StartNew();int read,lastPercent=-1;
+    target.Position=start;var buffer=new byte[65536];var clock=Stopwatch.StartNew();int read,lastPercent=-1;
     while((read=input.Read(buffer,0,buffer.Length))>0){
      // Each attempt is capped at the release size and at 5 minutes of wall time.
      if(target.Position+read>Bytes||clock.Elapsed.TotalMinutes>5)throw new InvalidDataException("Unduhan melewati batas.");
@@ -75,14 +75,14 @@ internal sealed class UpdateRelease {
  }
  static void Fetch(string url,Stream target,int limit,bool exact){
   // This sets TLS 1.2 for the whole process.
-  ServicePointManager.SecurityProtocol=System.Net.SecurityProtocolType.Tls12;
+  ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
   var request=(HttpWebRequest)WebRequest.Create(url);request.AllowAutoRedirect=false;request.Timeout=12000;request.ReadWriteTimeout=12000;request.UserAgent="PrireZo-Dye-Controller-Updater";request.CachePolicy=new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
   using(var response=(HttpWebResponse)request.GetResponse()){
    using(var input=response.GetResponseStream()){
     // ContentLength is -1 when the server does not send it. In that case only the byte count below
     // enforces the limit.
     if(response.StatusCode!=HttpStatusCode.OK||response.ContentLength>limit||(exact&&response.ContentLength>=0&&response.ContentLength!=limit))throw new InvalidDataException("Server belum menyediakan paket yang sesuai.");
-    var buffer=new byte[65536];int read;int total=0;var clock=System.Diagnostics.Stopwatch.StartNew();
+    var buffer=new byte[65536];int read;int total=0;var clock=Stopwatch.StartNew();
     while((read=input.Read(buffer,0,buffer.Length))!=0){total+=read;if(total>limit||clock.Elapsed.TotalMinutes>5)throw new InvalidDataException("Unduhan pembaruan melewati batas.");target.Write(buffer,0,read);}
     if(exact&&total!=limit)throw new InvalidDataException("Unduhan installer belum lengkap.");
    }
