@@ -9,11 +9,11 @@ internal class RecordingFrame
 {
     private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
 
-    private static string S(Dictionary<string, object> d, string k)
+    private static string Field(Dictionary<string, object> d, string key)
     {
         object v;
         // Missing or null fields show a dash instead of failing.
-        if (!d.TryGetValue(k, out v) || v == null) return "—";
+        if (!d.TryGetValue(key, out v) || v == null) return "—";
         return Convert.ToString(v);
     }
 
@@ -55,8 +55,8 @@ internal class RecordingFrame
                     var accent = Color.FromArgb(76, 211, 197);
                     var muted = Color.FromArgb(155, 185, 201);
                     Text(g, "PRIREZO  /  DYE CONTROLLER", 40, 24, 16, accent);
-                    Text(g, S(d, "machine"), 40, 62, 27, Color.White);
-                    Text(g, "Batch " + S(d, "batch") + "  ·  " + S(d, "time"), 40, 108, 14, muted);
+                    Text(g, Field(d, "machine"), 40, 62, 27, Color.White);
+                    Text(g, "Batch " + Field(d, "batch") + "  ·  " + Field(d, "time"), 40, 108, 14, muted);
 
                     using (var schematic = new Pen(muted, 3))
                     using (var dye = new SolidBrush(Color.FromArgb(24, 57, 74)))
@@ -72,7 +72,7 @@ internal class RecordingFrame
                     }
                     Text(g, "JET DYEING · VISUAL REKAMAN", 250, 230, 16, muted);
                     Text(g, temperature.HasValue ? temperature.Value.ToString("0.0") + " °C" : "Suhu belum valid", 280, 270, 30, accent);
-                    Text(g, "AI1 " + S(d, "ma") + " mA  ·  " + S(d, "quality"), 250, 325, 13, muted);
+                    Text(g, "AI1 " + Field(d, "ma") + " mA  ·  " + Field(d, "quality"), 250, 325, 13, muted);
 
                     var inputs = (System.Collections.IList)d["inputs"];
                     for (int i = 0; i < 18; i++)
@@ -119,7 +119,7 @@ internal class RecordingFrame
                         // Visual recording: numbered JPEG per sample line.
                         bitmap.Save(Path.Combine(args[1], (frame++).ToString("D5") + ".jpg"), ImageFormat.Jpeg);
                     else
-                        using (var out_ = new MemoryStream()) { bitmap.Save(out_, ImageFormat.Bmp); out_.WriteTo(stdout); }
+                        using (var encoded = new MemoryStream()) { bitmap.Save(encoded, ImageFormat.Bmp); encoded.WriteTo(stdout); }
                 }
             }
 
